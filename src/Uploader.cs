@@ -146,10 +146,10 @@
         progress.status = reader2.ReadToEnd();
         ReportProgress(syncClient, progress, artifactsUrl);
       }
-      catch(WebException exception)
+      // A failure without a response, such as a lost connection, goes to the handler below.
+      catch(WebException exception) when (exception.Response != null)
       {
         Console.WriteLine("Error uploading file" + exception);
-        // exception.Response is null for failures such as a lost connection.
         Stream stream = exception.Response.GetResponseStream();
         StreamReader streamReader = new StreamReader(stream);
         progress.status = streamReader.ReadToEnd();
@@ -179,7 +179,7 @@
     {
       // The comment argument is optional; without it an empty comment field is sent.
       if (args.Length != 4 && args.Length != 5) {
-        Console.Error.WriteLine("Usage: Uploader path_to_file url access_token upload_type comment");
+        Console.Error.WriteLine("Usage: Uploader artifacts_url url access_token upload_type comment");
         return 1;
       }
 
