@@ -144,9 +144,11 @@
         StreamReader reader2 = new StreamReader(stream2);
         progress.success = true;
         progress.status = reader2.ReadToEnd();
+        wresp.Close();
         ReportProgress(syncClient, progress, artifactsUrl);
       }
-      // A failure without a response, such as a lost connection, goes to the handler below.
+      // A failure without a response, such as a lost connection, goes to the handler below. Both
+      // handlers rethrow after reporting, so Main does not exit 0 for a failed upload.
       catch(WebException exception) when (exception.Response != null)
       {
         Console.WriteLine("Error uploading file" + exception);
@@ -158,6 +160,7 @@
           wresp.Close();
           wresp = null;
         }
+        throw;
       }
       catch(Exception exception)
       {
@@ -168,6 +171,7 @@
           wresp.Close();
           wresp = null;
         }
+        throw;
       }
       finally
       {

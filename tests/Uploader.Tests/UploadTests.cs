@@ -93,7 +93,7 @@ public class UploadTests : IDisposable
   {
     string url = StartStub(WriteFile("first.bin", 100));
 
-    Assert.Equal(0, Uploader.Main(new[] { url + "/artifacts", url + "/upload", "", "nightly" }));
+    Assert.Equal(3, Uploader.Main(new[] { url + "/artifacts", url + "/upload", "", "nightly" }));
     Assert.False(Directory.Exists(Received));
     Assert.False(LastReport().success);
     Assert.Equal("Empty access_token", LastReport().status);
@@ -118,7 +118,7 @@ public class UploadTests : IDisposable
     });
     string uploadUrl = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/upload";
 
-    Assert.Equal(0, Uploader.Main(new[] { url + "/artifacts", uploadUrl, "token", "nightly" }));
+    Assert.Equal(3, Uploader.Main(new[] { url + "/artifacts", uploadUrl, "token", "nightly" }));
     await dropper;
     server.Stop();
     Assert.False(LastReport().success);
