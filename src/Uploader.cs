@@ -188,7 +188,7 @@
       }
 
       try {
-        string file = args[0];
+        string artifactsUrl = args[0];
         string url = args[1];
         string access_token = args[2];
         string uploadType = args[3];
@@ -197,9 +197,7 @@
         nvc.Add("type", uploadType);
         nvc.Add("comment", comment);
         nvc.Add("access_token", access_token);
-        // The first argument is passed as artifactsUrl, so it must be the service URL that lists
-        // the artifacts rather than a file path.
-        HttpUploadFile(url, file, "asset", "application/octet-stream", nvc);
+        HttpUploadFile(url, artifactsUrl, "asset", "application/octet-stream", nvc);
       } catch (UploaderException exception) {
         Console.Error.WriteLine(exception.Message);
         return 1;
