@@ -124,7 +124,7 @@
       {
         totalBytesRead += bytesRead;
         // For example, 8192 bytes sent of 20480 gives 0.4.
-        progress.progress = (float)totalBytesRead / (float)content.Length;
+        progress.progress = (float)totalBytesRead / content.Length;
         // Reports at most about once a second; because the last report starts at MinValue, the
         // first chunk is always reported.
         if (DateTime.Now - lastProgressReport > TimeSpan.FromSeconds(1.0)) {
