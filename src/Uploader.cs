@@ -34,13 +34,10 @@
       FileStream fileStream = null;
       byte[] buffer = new byte[4096];
       int bytesRead = 0;
-      int totalBytes = 0;
       try {
         fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
         while ( (bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0 )
         {
-          // Sums the file's bytes while copying them; the sum is not used afterwards.
-          totalBytes += bytesRead;
           writer.Write(buffer, 0, bytesRead);
         }
       } catch (Exception exception) {
