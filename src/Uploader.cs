@@ -27,8 +27,8 @@
       writer.Write(boundarybytes, 0, boundarybytes.Length);
 
       string filetemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
-      string fileHeaderTemplate = string.Format(filetemplate, paramName, file, contentType);
-      byte[] fileheaderbytes = System.Text.Encoding.UTF8.GetBytes(fileHeaderTemplate);
+      string fileHeader = string.Format(filetemplate, paramName, file, contentType);
+      byte[] fileheaderbytes = System.Text.Encoding.UTF8.GetBytes(fileHeader);
       writer.Write(fileheaderbytes, 0, fileheaderbytes.Length);
 
       FileStream fileStream = null;
